@@ -476,7 +476,7 @@ namespace Brarovo.Front.Automation.Launcher.Console
                         var resultMessage = res.Count == 0
                             ? string.Empty
                             : string.Join(Environment.NewLine, res.Select(p => p.ToString()));
-                        return SuccessfulResponse(resultMessage, $"Script \"{name}\" successfully invoked");
+                        return SuccessfulResponse<string>(resultMessage, $"Script \"{name}\" successfully invoked");
                     }
                     catch (Exception e)
                     {
