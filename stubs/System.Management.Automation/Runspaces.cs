@@ -91,7 +91,7 @@ namespace System.Management.Automation.Runspaces
                     throw new InvalidOperationException(error.Result.Trim());
                 }
 
-                var lines = output.Split(new[] { Environment.NewLine, "\n" }, StringSplitOptions.None).ToList();
+                var lines = output.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None).ToList();
                 if (lines.Count > 0 && lines[lines.Count - 1].Length == 0)
                 {
                     lines.RemoveAt(lines.Count - 1);
