@@ -217,10 +217,12 @@ namespace Brarovo.Front.Automation.Launcher.Console
             while (true)
             {
                 var command = System.Console.ReadLine();
+                if (command == null) break;
 
                 if (!string.IsNullOrEmpty(command))
                 {
                     var args = command.Split(ArgsSeparator, StringSplitOptions.RemoveEmptyEntries);
+                    if (args.Length == 0) continue;
                     command = args[0].ToLowerInvariant();
 
                     if (command == CloseCommand.ToLowerInvariant()) break;
