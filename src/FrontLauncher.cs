@@ -89,7 +89,7 @@ namespace Brarovo.Front.Automation.Launcher.Console
         public void Stop()
         {
             System.Runtime.Remoting.Channels.ChannelServices.UnregisterChannel(channel);
-            System.Runtime.Remoting.RemotingServices.Unmarshal(marshalledObj);
+            System.Runtime.Remoting.RemotingServices.Disconnect(this);
             Log("Launcher stopped");
         }
 
