@@ -465,6 +465,7 @@ namespace Brarovo.Front.Automation.Launcher.Console
                 var invoker = new System.Management.Automation.RunspaceInvoke(runspace);
                 invoker.Invoke("Set-ExecutionPolicy Unrestricted -scope Process");
 
+                using (invoker)
                 using (var ps = System.Management.Automation.PowerShell.Create())
                 {
                     ps.Runspace = runspace;
@@ -532,8 +533,7 @@ namespace Brarovo.Front.Automation.Launcher.Console
         {
             var cts = new CancellationTokenSource();
 
-            // ReSharper disable once InconsistentNaming
-            var _ = Task.Run(() =>
+            var task = Task.Run(() =>
             {
                 while (!cts.IsCancellationRequested)
                 {
@@ -549,7 +549,7 @@ namespace Brarovo.Front.Automation.Launcher.Console
                 }
             }, cts.Token);
 
-            return new Disposable(cts.Cancel);
+            return new Disposable(() => { cts.Cancel(); task.ContinueWith(t => cts.Dispose()); });
         }
 
         private sealed class Disposable : IDisposable

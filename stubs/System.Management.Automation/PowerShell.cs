@@ -17,7 +17,7 @@ namespace System.Management.Automation
         public override string ToString() => Convert.ToString(value);
     }
 
-    public sealed class RunspaceInvoke
+    public sealed class RunspaceInvoke : IDisposable
     {
         private readonly Runspace runspace;
 
@@ -29,6 +29,10 @@ namespace System.Management.Automation
         public Collection<PSObject> Invoke(string script)
         {
             return runspace.Invoke(script);
+        }
+
+        public void Dispose()
+        {
         }
     }
 
