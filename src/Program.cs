@@ -26,7 +26,7 @@ namespace Brarovo.Front.Automation.Launcher.Console
                 { "CopyItemToCashServer" , CopyItemToCashServer },
                 { "GetScripts" , GetScripts },
                 { "UploadScript" , UploadScript },
-                { "RunScript" , RunScriptScript }
+                { "RunScript" , RunScript }
             };
 
         private static void Clear(IFrontLauncherService service, string[] args)
@@ -161,9 +161,9 @@ namespace Brarovo.Front.Automation.Launcher.Console
                 var response = service.GetScripts();
                 System.Console.WriteLine($"{response.Value.Length} scripts found:");
 
-                foreach (var v in response.Value)
+                foreach (var script in response.Value)
                 {
-                    System.Console.WriteLine("\t" + v);
+                    System.Console.WriteLine("\t" + script);
                 }
             }
             catch (Exception ex)
@@ -190,7 +190,7 @@ namespace Brarovo.Front.Automation.Launcher.Console
             }
         }
 
-        private static void RunScriptScript(IFrontLauncherService service, string[] args)
+        private static void RunScript(IFrontLauncherService service, string[] args)
         {
             if (args.Length < 1)
             {
