@@ -21,14 +21,14 @@ namespace Brarovo.Front.Automation.Launcher.Console
         private const string CashServerFolder = "CashServer";
         private const string LogFile = "FrontLauncher.log";
 
-        private const string RegValueBraratroRmsOld = @"Software\Brarovo\braratroRMS";
-        private const string RegValueBraratroRmsNew = @"Software\braratro\RMS\Front";
+        private const string RegKeyBraratroRmsOld = @"Software\Brarovo\braratroRMS";
+        private const string RegKeyBraratroRmsNew = @"Software\braratro\RMS\Front";
         private const string RegValueFrontInstalled = "FrontInstalled";
         private const string RegValueInstallDirOld = "InstallDir";
         private const string RegValueInstallDirNew = "Path";
         private const string RegValueFrontInstallDir = "-ps-FrontInstallDir";
 
-        private const string RegPathFront = "Front.Net";
+        private const string FrontFolder = "Front.Net";
 
         private const string FrontFileName = "braratroFront.Net.exe";
         private const string FrontProcessName = "braratroFront.Net";
@@ -569,24 +569,24 @@ namespace Brarovo.Front.Automation.Launcher.Console
 
         private static string GetFrontPathFromRegistry()
         {
-            if (!string.IsNullOrEmpty(ReadRegistryStringValue(RegValueBraratroRmsOld, RegValueFrontInstalled)))
+            if (!string.IsNullOrEmpty(ReadRegistryStringValue(RegKeyBraratroRmsOld, RegValueFrontInstalled)))
             {
-                var frontInstallDir = ReadRegistryStringValue(RegValueBraratroRmsOld, RegValueFrontInstallDir);
+                var frontInstallDir = ReadRegistryStringValue(RegKeyBraratroRmsOld, RegValueFrontInstallDir);
                 if (!string.IsNullOrEmpty(frontInstallDir))
                 {
                     return Path.Combine(frontInstallDir, FrontFileName);
                 }
 
-                var installDir = ReadRegistryStringValue(RegValueBraratroRmsOld, RegValueInstallDirOld);
+                var installDir = ReadRegistryStringValue(RegKeyBraratroRmsOld, RegValueInstallDirOld);
                 if (!string.IsNullOrEmpty(installDir))
                 {
-                    return Path.Combine(installDir, RegPathFront, FrontFileName);
+                    return Path.Combine(installDir, FrontFolder, FrontFileName);
                 }
             }
 
-            if (!string.IsNullOrEmpty(ReadRegistryStringValue(RegValueBraratroRmsNew, RegValueInstallDirNew)))
+            if (!string.IsNullOrEmpty(ReadRegistryStringValue(RegKeyBraratroRmsNew, RegValueInstallDirNew)))
             {
-                var installDir = ReadRegistryStringValue(RegValueBraratroRmsNew, RegValueInstallDirNew);
+                var installDir = ReadRegistryStringValue(RegKeyBraratroRmsNew, RegValueInstallDirNew);
                 if (!string.IsNullOrEmpty(installDir))
                 {
                     return Path.Combine(installDir, FrontFileName);
