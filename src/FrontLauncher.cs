@@ -357,9 +357,9 @@ namespace Brarovo.Front.Automation.Launcher.Console
         {
             if (Directory.Exists(sourcePath))
             {
-                foreach (var file in Directory.EnumerateDirectories(sourcePath, "*", SearchOption.AllDirectories))
+                foreach (var directory in Directory.EnumerateDirectories(sourcePath, "*", SearchOption.AllDirectories))
                 {
-                    Directory.CreateDirectory(file.Replace(sourcePath, destinationPath));
+                    Directory.CreateDirectory(directory.Replace(sourcePath, destinationPath));
                 }
 
                 if (!Directory.Exists(destinationPath))
@@ -377,7 +377,7 @@ namespace Brarovo.Front.Automation.Launcher.Console
 
             if (File.Exists(sourcePath))
             {
-                File.Copy(sourcePath, sourcePath.Replace(sourcePath, destinationPath), true);
+                File.Copy(sourcePath, destinationPath, true);
 
                 return SuccessfulResponse("File '" + itemToSave + "' successfully copied");
             }
