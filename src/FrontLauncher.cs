@@ -68,7 +68,6 @@ namespace Brarovo.Front.Automation.Launcher.Console
         }
 
         private System.Runtime.Remoting.Channels.IChannel channel;
-        private System.Runtime.Remoting.ObjRef marshalledObj;
 
         public void Start()
         {
@@ -77,7 +76,7 @@ namespace Brarovo.Front.Automation.Launcher.Console
             var uri = string.Format(Addresses.FrontLauncherServiceUriFormat,
                 AssemblyHelper.GetAssemblyVersion(System.Reflection.Assembly.GetEntryAssembly()));
 
-            marshalledObj = System.Runtime.Remoting.RemotingServices.Marshal(
+            System.Runtime.Remoting.RemotingServices.Marshal(
                 this,
                 uri,
                 typeof(IFrontLauncherService)
@@ -237,7 +236,7 @@ namespace Brarovo.Front.Automation.Launcher.Console
 
             var result = Directory.Exists(fileName) || File.Exists(fileName);
 
-            return SuccessfulResponse<bool>(result, $"Item exists: {result}");
+            return SuccessfulResponse(result, $"Item exists: {result}");
         }
 
         public Response DeleteItem(string item)
