@@ -228,13 +228,13 @@ namespace Brarovo.Front.Automation.Launcher.Console
                 return ErrorResponse<bool>("Item to check not specified");
             }
 
-            var fileName = Path.Combine(CashServerPath, itemToCheck);
-            if (!IsWithin(CashServerPath, fileName))
+            var itemPath = Path.Combine(CashServerPath, itemToCheck);
+            if (!IsWithin(CashServerPath, itemPath))
             {
                 return ErrorResponse<bool>("Incorrect item path");
             }
 
-            var result = Directory.Exists(fileName) || File.Exists(fileName);
+            var result = Directory.Exists(itemPath) || File.Exists(itemPath);
 
             return SuccessfulResponse(result, $"Item exists: {result}");
         }
@@ -246,33 +246,33 @@ namespace Brarovo.Front.Automation.Launcher.Console
                 return ErrorResponse("Item not specified");
             }
 
-            var fileName = Path.Combine(CashServerPath, item);
-            if (!IsWithin(CashServerPath, fileName))
+            var itemPath = Path.Combine(CashServerPath, item);
+            if (!IsWithin(CashServerPath, itemPath))
             {
                 return ErrorResponse("Incorrect item path");
             }
 
             try
             {
-                if (Directory.Exists(fileName))
+                if (Directory.Exists(itemPath))
                 {
-                    Directory.Delete(fileName, true);
+                    Directory.Delete(itemPath, true);
 
-                    return SuccessfulResponse("Folder '" + fileName + "' deleted");
+                    return SuccessfulResponse("Folder '" + itemPath + "' deleted");
                 }
 
-                if (File.Exists(fileName))
+                if (File.Exists(itemPath))
                 {
-                    File.Delete(fileName);
+                    File.Delete(itemPath);
 
-                    return SuccessfulResponse("File '" + fileName + "' deleted");
+                    return SuccessfulResponse("File '" + itemPath + "' deleted");
                 }
 
-                return ErrorResponse("Item '" + fileName + "' not exists");
+                return ErrorResponse("Item '" + itemPath + "' not exists");
             }
             catch (Exception ex)
             {
-                return ErrorResponse($"Item '{fileName}' not deteled. Exception: {ex}");
+                return ErrorResponse($"Item '{itemPath}' not deteled. Exception: {ex}");
             }
         }
 
